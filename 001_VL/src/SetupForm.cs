@@ -60,7 +60,7 @@ namespace VL
             Main.SetBounds(516, 452, 208, 56);
             Main.FlatStyle = FlatStyle.Flat;
             Main.FlatAppearance.BorderSize = 0;
-            Main.Font = new Font("Segoe UI Semibold", 17f);
+            Main.Font = UiFont.Make("Segoe UI Semibold", 17f);
             Main.ForeColor = Color.White;
             Main.BackColor = Accent;
             Main.Cursor = Cursors.Hand;
@@ -71,7 +71,7 @@ namespace VL
             DesktopBox.Text = "Put a shortcut on the desktop";
             DesktopBox.Checked = true;
             DesktopBox.AutoSize = true;
-            DesktopBox.Font = new Font("Segoe UI", 9.5f);
+            DesktopBox.Font = UiFont.Make("Segoe UI", 9.5f);
             DesktopBox.ForeColor = Color.FromArgb(214, 218, 224);
             DesktopBox.BackColor = Floor;
             DesktopBox.Location = new Point(36, 498);
@@ -195,9 +195,9 @@ namespace VL
             using (var hairline = new Pen(Color.FromArgb(52, 54, 60))) g.DrawRectangle(hairline, 0, 0, W-1, H-1);
 
             int left = 36, width = 492 - left;
-            using (var small = new Font("Segoe UI Semibold", 8.5f))
-            using (var body = new Font("Segoe UI", 10.5f))
-            using (var fine = new Font("Segoe UI", 8.5f))
+            using (var small = UiFont.Make("Segoe UI Semibold", 8.5f))
+            using (var body = UiFont.Make("Segoe UI", 10.5f))
+            using (var fine = UiFont.Make("Segoe UI", 8.5f))
             using (var sub = new SolidBrush(Color.FromArgb(150, 156, 166)))
             using (var txt = new SolidBrush(Failed ? Color.FromArgb(240, 150, 150) : Color.FromArgb(226, 229, 234)))
             {

@@ -82,8 +82,8 @@ namespace VL
             // The link's folder may not exist yet, which is always the case under a fresh test
             // root.
             Directory.CreateDirectory(Path.GetDirectoryName(link));
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
-            object shell = Activator.CreateInstance(t);
+            object shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
+            Type t = shell.GetType();
             object obj = t.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[] { link });
             Type st = obj.GetType();
             st.InvokeMember("TargetPath", BindingFlags.SetProperty, null, obj, new object[] { target });
