@@ -142,7 +142,6 @@ namespace VL {
 
         void ShowPhase() {
             Main.Text = Now == Phase.Play ? "PLAY" : Now == Phase.Failed ? "TRY AGAIN" : Now == Phase.Updating ? "UPDATING" : "CHECKING";
-            Main.Enabled = Now == Phase.Play || Now == Phase.Failed;
         }
 
         void OnMain() {
