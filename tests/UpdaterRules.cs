@@ -54,7 +54,7 @@ namespace VL {
                 server.DamageNext = 2;
                 up.Update();
                 Assert.Equal(Help.Abc, File.ReadAllText(Path.Combine(dir, "Game", "a.dat")));
-                Assert.True(up.CanPlay());
+                Assert.Equal(File.ReadAllBytes(Path.Combine(Help.Bin, "Vantage.exe")), File.ReadAllBytes(up.ExePath));
             }
         }
     }

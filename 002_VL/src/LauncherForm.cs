@@ -111,6 +111,12 @@ namespace VL {
             Tick.Stop();
         }
 
+        // A form disposed without closing must not leave its timer ticking.
+        protected override void Dispose(bool disposing) {
+            if (disposing) Tick.Dispose();
+            base.Dispose(disposing);
+        }
+
         void Set(Phase p, string line) { Line = line; Now = p; }
 
         void Begin() {
