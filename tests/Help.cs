@@ -63,6 +63,12 @@ namespace VL {
             return d;
         }
 
+        // An Updater as LauncherProgram.Main sets one up, for a launcher in dir.
+        public static Updater Updater(int port, string dir) {
+            return new Updater { GameDir = Path.Combine(dir, "Game"), Log = new LogFile(Path.Combine(dir, "launcher.log")),
+                                 Servers = new[] { "http://localhost:" + port }, PublicKey = PublicKey };
+        }
+
         public static string Log(string launcherDir) { return File.ReadAllText(Path.Combine(launcherDir, "launcher.log")); }
 
         // Pumps the form's messages until done() holds.

@@ -5,9 +5,7 @@ namespace VL {
     // The launcher's window, in-process against the stand-in server.
     public class LauncherWindow {
         static LauncherForm Open(int port, string dir) {
-            Updater up = new Updater { GameDir = Path.Combine(dir, "Game"), Log = new LogFile(Path.Combine(dir, "launcher.log")),
-                                       Servers = new[] { "http://localhost:" + port }, PublicKey = Help.PublicKey };
-            LauncherForm f = new LauncherForm(up) { SkipSelfUpdate = true };
+            LauncherForm f = new LauncherForm(Help.Updater(port, dir)) { SkipSelfUpdate = true };
             f.Show();
             return f;
         }

@@ -6,8 +6,7 @@ namespace VL {
     public class UpdaterRules {
 
         static Updater Up(int port, string dir) {
-            Updater up = new Updater { GameDir = Path.Combine(dir, "Game"), Log = new LogFile(Path.Combine(dir, "launcher.log")),
-                                       Servers = new[] { "http://localhost:" + port }, PublicKey = Help.PublicKey };
+            Updater up = Help.Updater(port, dir);
             up.LoadLocal();
             Assert.Null(up.Check());
             return up;

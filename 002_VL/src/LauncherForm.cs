@@ -23,6 +23,7 @@ namespace VL {
         static readonly Rectangle CloseBox = new Rectangle(712, 1, 47, 36);
 
         enum Phase { Checking, Updating, Failed, Play }
+        const string CheckingLine = "Checking for updates...", PlayLine = "Vantage is up to date. Press PLAY to start the game.";
 
         public bool SkipSelfUpdate, Restart;
         public Cfg Config;
@@ -35,7 +36,7 @@ namespace VL {
         bool OverClose, Previewing;
         volatile bool CloseNow;
         volatile Phase Now = Phase.Checking;
-        volatile string Line = "Checking for updates...";
+        volatile string Line = CheckingLine;
 
         public LauncherForm(Updater up) {
             Up = up;
@@ -120,7 +121,7 @@ namespace VL {
         void Set(Phase p, string line) { Line = line; Now = p; }
 
         void Begin() {
-            Set(Phase.Checking, "Checking for updates...");
+            Set(Phase.Checking, CheckingLine);
             new Thread(Work) { IsBackground = true }.Start();
         }
 
@@ -139,7 +140,7 @@ namespace VL {
                     Set(Phase.Updating, "Updating the game to version " + Up.Latest.Version + ".");
                     Up.Update();
                 }
-                Set(Phase.Play, "Vantage is up to date. Press PLAY to start the game.");
+                Set(Phase.Play, PlayLine);
             } catch (Exception ex) {
                 Up.Log.Line("FAILED: " + ex.Message);
                 Set(Phase.Failed, ex.Message);
@@ -174,8 +175,8 @@ namespace VL {
             Previewing = true;
             if (page == "update") Set(Phase.Updating, "Updating the game to version " + (Up.Latest == null ? "?" : Up.Latest.Version) + ".");
             else if (page == "error") Set(Phase.Failed, "Couldn't reach the update server.");
-            else if (page == "play") Set(Phase.Play, "Vantage is up to date. Press PLAY to start the game.");
-            else Set(Phase.Checking, "Checking for updates...");
+            else if (page == "play") Set(Phase.Play, PlayLine);
+            else Set(Phase.Checking, CheckingLine);
             ShowPhase();
         }
 

@@ -13,7 +13,6 @@ namespace VL {
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
             // Updater runs 8 download workers against one server.
             ServicePointManager.DefaultConnectionLimit = Math.Max(ServicePointManager.DefaultConnectionLimit, 16);
-            ServicePointManager.Expect100Continue = false;
         }
 
         public static int Send(string method, string url, string contentType, byte[] data, string auth, out byte[] body, int timeoutMs) {

@@ -82,7 +82,7 @@ namespace VL {
             if (Pages.TryGetValue(path, out body)) ctx.Response.StatusCode = 200;
             else if (path.StartsWith("/chunk/") && Chunks.TryGetValue(path.Substring(7), out raw)) {
                 body = (byte[])raw.Clone();
-                if (Interlocked.Decrement(ref DamageNext) >= 0) body[0] ^= 0xff;
+                if (DamageNext > 0 && Interlocked.Decrement(ref DamageNext) >= 0) body[0] ^= 0xff;
                 if (ctx.Request.Headers["X-Accept-Enc"] == "deflate") {
                     using (MemoryStream ms = new MemoryStream()) {
                         using (DeflateStream z = new DeflateStream(ms, CompressionMode.Compress)) z.Write(body, 0, body.Length);
