@@ -35,10 +35,10 @@ internal static class LauncherProgram {
                 if (!updated) {
                     string[] alt;
                     if (SelfUpdate.Run(up.Servers, up.PublicKey, log, cfg, out alt)) {
-                        // The new copy repeats the update and logs its own result.
+                        // The new copy repeats the update and logs its own result, and its exit code is ours.
                         Process p = Process.Start(SelfUpdate.ExePath, string.Join(" ", args) + " --updated");
                         p.WaitForExit();
-                        return 0;
+                        return p.ExitCode;
                     }
                     if (alt != null) up.Servers = alt;
                 }

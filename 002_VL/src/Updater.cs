@@ -337,7 +337,8 @@ namespace VL {
 
             int prefix = 0;
             // Keeps the longest run of leading chunks in .vltmp that hash correctly, stopping at
-            // the first bad or short one. An IOException restarts from zero.
+            // the first bad or short one. An IOException restarts from zero and takes back the
+            // kept chunks from Done.
             if (File.Exists(tmp)) {
                 try {
                     using (FileStream fs = new FileStream(tmp, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan)) {
@@ -352,7 +353,7 @@ namespace VL {
                             if (Cancel) throw new Exception("Cancelled");
                         }
                     }
-                } catch (IOException) { prefix = 0; }
+                } catch (IOException) { Interlocked.Add(ref Done, -off[prefix]); prefix = 0; }
                 if (prefix > 0) Log.Line("Resuming " + f.Path + " at " + U.Size(off[prefix]));
             }
 
