@@ -86,12 +86,10 @@ namespace VL {
         /// Compares size and timestamp only, not content. Any error counts as changed.
         /// </summary>
         bool Matches(string rel, Rec r) {
-            FileInfo fi; bool same;
             try {
-                fi = new FileInfo(Full(rel));
-                same = fi.Exists && fi.Length == r.Size && fi.LastWriteTimeUtc.Ticks == r.Time;
-            } catch { same = false; }
-            return same;
+                FileInfo fi = new FileInfo(Full(rel));
+                return fi.Exists && fi.Length == r.Size && fi.LastWriteTimeUtc.Ticks == r.Time;
+            } catch { return false; }
         }
 
         bool IsOk(FileEntry f) {
@@ -189,7 +187,7 @@ namespace VL {
                     try { data = U.Unpack(data, size); } catch { data = new byte[0]; }
                 }
                 if (st == 200 && data.Length == size && U.Sha(data) == hash) {
-                    Interlocked.Add(ref Downloaded, (long)size);
+                    Interlocked.Add(ref Downloaded, size);
                     Interlocked.Add(ref WireBytes, wire);
                     return data;
                 }
@@ -310,7 +308,7 @@ namespace VL {
                 bool same = true;
                 using (FileStream fs = new FileStream(final, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan)) {
                     // Chunk sizes must not exceed this 4 MiB buffer.
-                    byte[] b = new byte[4 * 1024 * 1024];
+                    byte[] b = new byte[Manifest.MaxChunk];
                     for (int i = 0; i < n && same; i++) {
                         int want = f.Chunks[i].Size;
                         int got = 0;
@@ -342,7 +340,7 @@ namespace VL {
             if (File.Exists(tmp)) {
                 try {
                     using (FileStream fs = new FileStream(tmp, FileMode.Open, FileAccess.Read, FileShare.Read, 1024 * 1024, FileOptions.SequentialScan)) {
-                        byte[] b = new byte[4 * 1024 * 1024];
+                        byte[] b = new byte[Manifest.MaxChunk];
                         while (prefix < n && off[prefix + 1] <= fs.Length) {
                             int want = f.Chunks[prefix].Size;
                             int got = 0;
