@@ -175,7 +175,7 @@ namespace VL
             // The brush rectangle starts one row above the filled area, so the fill never touches
             // the brush's wrap edge. The fade runs downward into the floor colour.
             using (var grad = new LinearGradientBrush(new Rectangle(0, ArtH - 150, W, 151),
-                Color.FromArgb(0, 12, 13, 16), Color.FromArgb(255, 12, 13, 16), 90f))
+                Color.FromArgb(0, Floor), Floor, 90f))
                 g.FillRectangle(grad, 0, ArtH - 149, W, 150);
             using (var floor = new SolidBrush(Floor)) g.FillRectangle(floor, 0, ArtH, W, H - ArtH);
 

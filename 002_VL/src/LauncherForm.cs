@@ -187,7 +187,7 @@ namespace VL {
 
             if (Art != null) g.DrawImage(Art, new Rectangle(0, 0, W, ArtH));
             using (var grad = new LinearGradientBrush(new Rectangle(0, ArtH - 150, W, 151),
-                Color.FromArgb(0, 12, 13, 16), Color.FromArgb(255, 12, 13, 16), 90f))
+                Color.FromArgb(0, Floor), Floor, 90f))
                 g.FillRectangle(grad, 0, ArtH - 149, W, 150);
             using (var floor = new SolidBrush(Floor)) g.FillRectangle(floor, 0, ArtH, W, H - ArtH);
 
