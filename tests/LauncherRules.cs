@@ -43,11 +43,11 @@ namespace VL {
 
         [Fact]
         public void SafeRelAndIsVersionKeepToTheGameFolderAndPlainUrls() {
-            Assert.True(U.SafeRel("data/level 1.pak") && U.SafeRel("a\\b.txt"));
+            Assert.True(Util.SafeRel("data/level 1.pak") && Util.SafeRel("a\\b.txt"));
             foreach (string bad in new[] { "", "/etc/passwd", "\\x", "C:x", "a/../../b", "..", "a//b", "a/" })
-                Assert.False(U.SafeRel(bad), bad);
-            Assert.True(U.IsVersion("1.2.3-beta_4"));
-            Assert.False(U.IsVersion("..") || U.IsVersion("1/2") || U.IsVersion("") || U.IsVersion("1?x"));
+                Assert.False(Util.SafeRel(bad), bad);
+            Assert.True(Util.IsVersion("1.2.3-beta_4"));
+            Assert.False(Util.IsVersion("..") || Util.IsVersion("1/2") || Util.IsVersion("") || Util.IsVersion("1?x"));
         }
 
         [Fact]
@@ -56,10 +56,10 @@ namespace VL {
             MemoryStream ms = new MemoryStream();
             using (DeflateStream z = new DeflateStream(ms, CompressionMode.Compress)) z.Write(raw, 0, raw.Length);
             byte[] packed = ms.ToArray();
-            Assert.Equal(raw, U.Unpack(packed, raw.Length));
-            Assert.ThrowsAny<Exception>(() => U.Unpack(packed, raw.Length + 1));
-            Assert.ThrowsAny<Exception>(() => U.Unpack(packed, raw.Length - 1));
-            Assert.ThrowsAny<Exception>(() => U.Unpack(raw, raw.Length));
+            Assert.Equal(raw, Util.Unpack(packed, raw.Length));
+            Assert.ThrowsAny<Exception>(() => Util.Unpack(packed, raw.Length + 1));
+            Assert.ThrowsAny<Exception>(() => Util.Unpack(packed, raw.Length - 1));
+            Assert.ThrowsAny<Exception>(() => Util.Unpack(raw, raw.Length));
         }
 
         [Fact]

@@ -213,8 +213,8 @@ namespace VL {
                 g.DrawString(Line, body, txt, new RectangleF(left - 1, 430, width, 44));
                 if (now == Phase.Updating) {
                     long total = Interlocked.Read(ref Up.Total), done = Interlocked.Read(ref Up.Done);
-                    g.DrawString("Downloaded " + U.Size(Interlocked.Read(ref Up.Downloaded)) + " of "
-                        + U.Size(Interlocked.Read(ref Up.ToDownload)) + "    " + Up.Status, fine, sub, new RectangleF(left, 476, width, 18));
+                    g.DrawString("Downloaded " + Util.Size(Interlocked.Read(ref Up.Downloaded)) + " of "
+                        + Util.Size(Interlocked.Read(ref Up.ToDownload)) + "    " + Up.Status, fine, sub, new RectangleF(left, 476, width, 18));
                     using (var track = new SolidBrush(Color.FromArgb(40, 42, 48))) g.FillRectangle(track, left, 500, width, 6);
                     using (var bar = new SolidBrush(Accent))
                         g.FillRectangle(bar, left, 500, total > 0 ? (int)(width * Math.Min(done, total) / total) : 0, 6);

@@ -11,7 +11,7 @@ internal static class LauncherProgram {
     [STAThread]
     private static int Main(string[] args) {
         Net.Setup();
-        string dir = U.AppDir;
+        string dir = Util.AppDir;
         LogFile log = new LogFile(Path.Combine(dir, "launcher.log"));
         Cfg cfg = Cfg.Load(Path.Combine(dir, "launcher.cfg"));
 
@@ -66,7 +66,7 @@ internal static class LauncherProgram {
         bool restart = false;
         // The mutex name comes from a hash of the lower-cased app folder, so each install folder
         // gets one window whatever the path's casing. Screenshot mode ignores an existing window.
-        using (Mutex once = new Mutex(true, "VantageLauncher_" + U.Sha(Encoding.UTF8.GetBytes(dir.ToLowerInvariant())).Substring(0, 16), out created)) {
+        using (Mutex once = new Mutex(true, "VantageLauncher_" + Util.Sha(Encoding.UTF8.GetBytes(dir.ToLowerInvariant())).Substring(0, 16), out created)) {
             if (!created && !shot) {
                 MessageBox.Show("The Vantage launcher is already open.", "Vantage", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;

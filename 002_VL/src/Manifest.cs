@@ -47,9 +47,9 @@ namespace VL {
                 string line = raw.TrimEnd('\r');
                 if (line.Length == 0) continue;
                 string[] f = line.Split('\t');
-                if (f[0] == "version" && f.Length == 2 && U.IsVersion(f[1])) m.Version = f[1];
-                else if (f[0] == "exe" && f.Length == 2 && U.SafeRel(f[1])) m.Exe = f[1];
-                else if (f[0] == "file" && f.Length == 4 && U.SafeRel(f[1]) && IsHash(f[3])) {
+                if (f[0] == "version" && f.Length == 2 && Util.IsVersion(f[1])) m.Version = f[1];
+                else if (f[0] == "exe" && f.Length == 2 && Util.SafeRel(f[1])) m.Exe = f[1];
+                else if (f[0] == "file" && f.Length == 4 && Util.SafeRel(f[1]) && IsHash(f[3])) {
                     cur = new FileEntry { Path = f[1], Size = long.Parse(f[2]), Hash = f[3] };
                     if (cur.Size < 0) throw new FormatException("bad size for " + cur.Path);
                     m.Files.Add(cur);

@@ -67,10 +67,10 @@ namespace VL {
                 try {
                     // The program is downloaded only when its hash differs. Otherwise only the
                     // server list and serial are applied.
-                    if (U.Sha(File.ReadAllBytes(exe)) != li.Sha) {
+                    if (Util.Sha(File.ReadAllBytes(exe)) != li.Sha) {
                         byte[] prog;
                         if (Net.Send("GET", u + "/launcher/exe", null, null, null, out prog, 120000) != 200
-                            || prog.Length != li.Size || U.Sha(prog) != li.Sha) { log.Line("Launcher update " + li.Build + " did not download properly from " + u); continue; }
+                            || prog.Length != li.Size || Util.Sha(prog) != li.Sha) { log.Line("Launcher update " + li.Build + " did not download properly from " + u); continue; }
                         File.WriteAllBytes(nw, prog);
                         if (File.Exists(OldPath)) File.Delete(OldPath);
                         // The running program can be renamed but not overwritten. If moving the

@@ -59,7 +59,7 @@ namespace VL {
                 string p = Path.Combine(Meta, "state.txt");
                 if (File.Exists(p)) foreach (string line in File.ReadAllLines(p)) {
                     string[] f = line.Split('\t');
-                    if (f.Length == 4 && U.SafeRel(f[0]))
+                    if (f.Length == 4 && Util.SafeRel(f[0]))
                         State[f[0]] = new Rec { Size = long.Parse(f[1]), Time = long.Parse(f[2]), Hash = f[3] };
                 }
             } catch { State.Clear(); }
@@ -123,7 +123,7 @@ namespace VL {
                 if (st == 404) { NothingPublished = true; problem = "No version of the game has been published yet."; continue; }
                 if (st != 200) { problem = "Couldn't reach the update server."; Log.Line("No answer from " + (HideServer ? "the update server" : u) + ": " + st + (HideServer ? "" : " " + Net.Text(body))); continue; }
                 string ver = Net.Text(body).Trim();
-                if (!U.IsVersion(ver)) { problem = "The update server gave a bad answer."; continue; }
+                if (!Util.IsVersion(ver)) { problem = "The update server gave a bad answer."; continue; }
                 byte[] mfBody, mfSig;
                 if (Net.Send("GET", u + "/manifest/" + ver, null, null, null, out mfBody, 60000) != 200
                     || Net.Send("GET", u + "/sig/" + ver, null, null, null, out mfSig, 60000) != 200) { problem = "Couldn't download the list of files from the update server."; continue; }
@@ -165,7 +165,7 @@ namespace VL {
                     byte[] b = new byte[size];
                     int got = 0;
                     while (got < size) { int n = fs.Read(b, got, size - got); if (n <= 0) break; got += n; }
-                    if (got == size && U.Sha(b) == hash) return b;
+                    if (got == size && Util.Sha(b) == hash) return b;
                 }
             } catch { }
             Index.Remove(hash);
@@ -184,9 +184,9 @@ namespace VL {
                 // Measured before unpacking, so WireBytes counts compressed bytes.
                 int wire = data.Length;
                 if (st == 200 && enc == "deflate") {
-                    try { data = U.Unpack(data, size); } catch { data = new byte[0]; }
+                    try { data = Util.Unpack(data, size); } catch { data = new byte[0]; }
                 }
-                if (st == 200 && data.Length == size && U.Sha(data) == hash) {
+                if (st == 200 && data.Length == size && Util.Sha(data) == hash) {
                     Interlocked.Add(ref Downloaded, size);
                     Interlocked.Add(ref WireBytes, wire);
                     return data;
@@ -254,9 +254,9 @@ namespace VL {
                     // such as UNC paths, and the check is then skipped.
                     long need = biggest + 256L * 1024 * 1024;
                     if (di.AvailableFreeSpace < need)
-                        throw new Exception("Not enough free disk space: " + U.Size(need) + " is needed on drive " + di.Name + " for this update.");
+                        throw new Exception("Not enough free disk space: " + Util.Size(need) + " is needed on drive " + di.Name + " for this update.");
                 } catch (ArgumentException) { }
-                Log.Line("Updating to " + Latest.Version + ": " + work.Count + " files to bring up to date (" + U.Size(total) + "), about " + U.Size(left) + " to download");
+                Log.Line("Updating to " + Latest.Version + ": " + work.Count + " files to bring up to date (" + Util.Size(total) + "), about " + Util.Size(left) + " to download");
             }
 
             foreach (FileEntry f in work) {
@@ -268,7 +268,7 @@ namespace VL {
             // the delete fails.
             if (Installed != null) foreach (FileEntry f in Installed.Files) {
                 if (Latest.Find(f.Path) != null) continue;
-                if (!U.SafeRel(f.Path)) continue;
+                if (!Util.SafeRel(f.Path)) continue;
                 try { File.Delete(Full(f.Path)); } catch { }
                 State.Remove(f.Path);
             }
@@ -281,7 +281,7 @@ namespace VL {
             File.Move(mpath + ".tmp", mpath);
             Installed = Latest;
             Status = "Up to date";
-            Log.Line("Now on version " + Latest.Version + " (downloaded " + U.Size(Interlocked.Read(ref Downloaded)) + ", " + U.Size(Interlocked.Read(ref WireBytes)) + " over the network)");
+            Log.Line("Now on version " + Latest.Version + " (downloaded " + Util.Size(Interlocked.Read(ref Downloaded)) + ", " + Util.Size(Interlocked.Read(ref WireBytes)) + " over the network)");
         }
 
         /// <summary>
@@ -313,7 +313,7 @@ namespace VL {
                         int want = f.Chunks[i].Size;
                         int got = 0;
                         while (got < want) { int r = fs.Read(b, got, want - got); if (r <= 0) break; got += r; }
-                        same = got == want && U.Sha(b, 0, want) == f.Chunks[i].Hash;
+                        same = got == want && Util.Sha(b, 0, want) == f.Chunks[i].Hash;
                         if (same) Interlocked.Add(ref Done, want);
                         if (Cancel) throw new Exception("Cancelled");
                     }
@@ -345,14 +345,14 @@ namespace VL {
                             int want = f.Chunks[prefix].Size;
                             int got = 0;
                             while (got < want) { int r = fs.Read(b, got, want - got); if (r <= 0) break; got += r; }
-                            if (got != want || U.Sha(b, 0, want) != f.Chunks[prefix].Hash) break;
+                            if (got != want || Util.Sha(b, 0, want) != f.Chunks[prefix].Hash) break;
                             prefix++;
                             Interlocked.Add(ref Done, want);
                             if (Cancel) throw new Exception("Cancelled");
                         }
                     }
                 } catch (IOException) { Interlocked.Add(ref Done, -off[prefix]); prefix = 0; }
-                if (prefix > 0) Log.Line("Resuming " + f.Path + " at " + U.Size(off[prefix]));
+                if (prefix > 0) Log.Line("Resuming " + f.Path + " at " + Util.Size(off[prefix]));
             }
 
             // Workers fetch only chunks not found locally, each hash once. Duplicates and resumed

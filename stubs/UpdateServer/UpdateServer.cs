@@ -29,7 +29,7 @@ namespace VL {
         public UpdateServer(int port, string gameDir, string version, int chunkSize = Manifest.MaxChunk,
                             string launcherExe = null, int build = 0, string servers = "") {
             using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider()) {
-                rsa.FromXmlString(File.ReadAllText(Path.Combine(U.AppDir, "signing-key.xml")));
+                rsa.FromXmlString(File.ReadAllText(Path.Combine(Util.AppDir, "signing-key.xml")));
                 if (Directory.Exists(gameDir)) {
                     byte[] mf = Encoding.UTF8.GetBytes(Publish(gameDir, version, chunkSize).ToText());
                     Pages["/latest"] = Encoding.UTF8.GetBytes(version);
@@ -38,7 +38,7 @@ namespace VL {
                 }
                 if (launcherExe != null) {
                     byte[] exe = File.ReadAllBytes(launcherExe);
-                    byte[] info = Encoding.ASCII.GetBytes("build=" + build + "\nsha=" + U.Sha(exe) + "\nsize=" + exe.Length + "\nservers=" + servers + "\n");
+                    byte[] info = Encoding.ASCII.GetBytes("build=" + build + "\nsha=" + Util.Sha(exe) + "\nsize=" + exe.Length + "\nservers=" + servers + "\n");
                     Pages["/launcher/info"] = info;
                     Pages["/launcher/sig"] = rsa.SignData(info, "SHA256");
                     Pages["/launcher/exe"] = exe;
@@ -54,10 +54,10 @@ namespace VL {
             string root = Path.GetFullPath(gameDir).TrimEnd('/', '\\') + Path.DirectorySeparatorChar;
             foreach (string path in Directory.GetFiles(root, "*", SearchOption.AllDirectories)) {
                 byte[] data = File.ReadAllBytes(path);
-                FileEntry f = new FileEntry { Path = path.Substring(root.Length).Replace('\\', '/'), Size = data.Length, Hash = U.Sha(data) };
+                FileEntry f = new FileEntry { Path = path.Substring(root.Length).Replace('\\', '/'), Size = data.Length, Hash = Util.Sha(data) };
                 for (int at = 0; at < data.Length; at += chunkSize) {
                     int n = Math.Min(chunkSize, data.Length - at);
-                    ChunkRef c = new ChunkRef { Hash = U.Sha(data, at, n), Size = n };
+                    ChunkRef c = new ChunkRef { Hash = Util.Sha(data, at, n), Size = n };
                     byte[] part = new byte[n];
                     Buffer.BlockCopy(data, at, part, 0, n);
                     Chunks[c.Hash] = part;

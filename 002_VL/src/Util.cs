@@ -10,7 +10,7 @@ namespace VL {
     /// <summary>
     /// Small helpers shared by the launcher: its folder, hashes, path and version rules, and sizes.
     /// </summary>
-    public static class U {
+    public static class Util {
         public static string AppDir { get { return Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location); } }
 
         public static string Sha(byte[] data) { return Sha(data, 0, data.Length); }
